@@ -26,6 +26,7 @@ public class MessageRouter
     public event Action? OnDrawClear;
     public event Action<SpotlightMessage>? OnSpotlight;
     public event Action<PingMessage>? OnPing;
+    public event Action<string>? OnChallengeResponse; // response
     public event Action<string>? OnError;
 
     // -- file events --
@@ -149,6 +150,10 @@ public class MessageRouter
                 case "ping":
                     var ping = ProtocolEncoder.Decode<PingMessage>(json);
                     if (ping != null) OnPing?.Invoke(ping);
+                    break;
+                case "challenge_response":
+                    var cr = ProtocolEncoder.Decode<ChallengeResponseMessage>(json);
+                    if (cr != null) OnChallengeResponse?.Invoke(cr.Response);
                     break;
                 case "pong":
                     var pong = ProtocolEncoder.Decode<PongMessage>(json);

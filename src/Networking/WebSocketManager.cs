@@ -85,26 +85,32 @@ public class WebSocketManager : IDisposable
 
     private async Task ReceiveLoopAsync(CancellationToken ct)
     {
-        // One message must fit in a single receive; larger ones arrive in pieces, and each piece
-        // is handled as a message of its own.
+        // Receives are read until EndOfMessage, so a message that arrives in several pieces is
+        // handed on whole; a message must fit in the buffer.
         var buffer = new byte[MaxMessageSize];
         try
         {
             while (!ct.IsCancellationRequested && _ws?.State == WebSocketState.Open)
             {
                 var result = await _ws.ReceiveAsync(buffer.AsMemory(), ct);
+                int count = result.Count;
+                while (!result.EndOfMessage && count < buffer.Length && result.MessageType != WebSocketMessageType.Close)
+                {
+                    result = await _ws.ReceiveAsync(buffer.AsMemory(count), ct);
+                    count += result.Count;
+                }
                 if (result.MessageType == WebSocketMessageType.Close)
                     break;
 
                 if (result.MessageType == WebSocketMessageType.Text)
                 {
-                    var text = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    var text = Encoding.UTF8.GetString(buffer, 0, count);
                     OnTextMessage?.Invoke(text);
                 }
                 else if (result.MessageType == WebSocketMessageType.Binary)
                 {
-                    var data = new byte[result.Count];
-                    Buffer.BlockCopy(buffer, 0, data, 0, result.Count);
+                    var data = new byte[count];
+                    Buffer.BlockCopy(buffer, 0, data, 0, count);
                     OnBinaryMessage?.Invoke(data);
                 }
             }

@@ -19,7 +19,7 @@ public class ViewerCoordinator : IDisposable
     /// Every outgoing message and every incoming frame goes through this single socket; the router
     /// and the decoder both hang off it.
     /// </summary>
-    private readonly WebSocketManager _webSocket = new("wss://relay.example:8766");
+    private readonly WebSocketManager _webSocket;
     private readonly MessageRouter _messageRouter = new();
     private H264Decoder? _decoder;
     private CancellationTokenSource? _sessionCts;
@@ -31,6 +31,9 @@ public class ViewerCoordinator : IDisposable
     private string? _pendingPassword;
 
     public bool IsConnected { get; private set; }
+
+    /// <param name="relayUrl">The relay's address, AppSettings.RelayUrl.</param>
+    public ViewerCoordinator(string relayUrl) { _webSocket = new(relayUrl); }
 
     // Events
     public event Action? OnConnected;
