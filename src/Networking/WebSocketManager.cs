@@ -13,6 +13,8 @@ public class WebSocketManager : IDisposable
     private CancellationTokenSource? _receiveCts;
     private readonly Uri _serverUri;
     private const int MaxMessageSize = 5 * 1024 * 1024; // 5MB
+    // A ClientWebSocket takes one send at a time; the frame pump, chat and pings share this one.
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     public event Action<string>? OnTextMessage;
     public event Action<byte[]>? OnBinaryMessage;
@@ -48,7 +50,9 @@ public class WebSocketManager : IDisposable
         var bytes = Encoding.UTF8.GetBytes(text);
         try
         {
-            await _ws.SendAsync(bytes.AsMemory(), WebSocketMessageType.Text, true, ct);
+            await _sendLock.WaitAsync(ct);
+            try { await _ws.SendAsync(bytes.AsMemory(), WebSocketMessageType.Text, true, ct); }
+            finally { _sendLock.Release(); }
         }
         catch (Exception)
         {
@@ -61,7 +65,9 @@ public class WebSocketManager : IDisposable
         if (_ws?.State != WebSocketState.Open) return;
         try
         {
-            await _ws.SendAsync(data.AsMemory(), WebSocketMessageType.Binary, true, ct);
+            await _sendLock.WaitAsync(ct);
+            try { await _ws.SendAsync(data.AsMemory(), WebSocketMessageType.Binary, true, ct); }
+            finally { _sendLock.Release(); }
         }
         catch (Exception)
         {

@@ -39,7 +39,7 @@ public class AnnotationLayer : FrameworkElement
     private const double PenPersist = 4.0;
     private const double PenFade = 1.5;
     private const double SpotlightRadius = 0.12;
-    private const double DimLevel = 0.60;
+    internal const double DimLevel = 0.60;
 
     private readonly Stopwatch _clock = Stopwatch.StartNew();
 
@@ -237,7 +237,7 @@ public class AnnotationLayer : FrameworkElement
     /// <summary>
     /// Alpha calculado 100 % en el host (renderizado local).
     /// </summary>
-    private static double AlphaFor(Stroke s, double now)
+    internal static double AlphaFor(Stroke s, double now)
     {
         double since = now - s.LastUpdate;
         if (s.Tool == "laser")
@@ -313,7 +313,7 @@ public class AnnotationLayer : FrameworkElement
         }
     }
 
-    private static Geometry BuildPolyline(List<Point> pts)
+    internal static Geometry BuildPolyline(List<Point> pts)
     {
         StreamGeometry sg = new();
         using (StreamGeometryContext ctx = sg.Open())
@@ -340,7 +340,7 @@ public class AnnotationLayer : FrameworkElement
         return sg;
     }
 
-    private static Color ColorFromHex(string hex)
+    internal static Color ColorFromHex(string hex)
     {
         string h = hex.TrimStart('#');
         if (h.Length == 6 && int.TryParse(h, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out int val))
@@ -352,7 +352,7 @@ public class AnnotationLayer : FrameworkElement
 
     // ---------- interno: modelo de trazo ----------
 
-    private sealed class Stroke
+    internal sealed class Stroke
     {
         public string Tool = "laser";
         public List<Point> Points = new();

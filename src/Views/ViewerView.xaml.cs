@@ -35,8 +35,8 @@ public partial class ViewerView : UserControl
             _vm.OnScreenInfoReceived += HandleScreenInfo;
             _vm.OnConnectedToHost += HandleConnected;
             _vm.OnDisconnectedFromHost += HandleDisconnected;
-            // Input arrives here as encoded JSON. Only "mouse" and "key" types reach the view
-            // model; any other type, or a payload that decodes to null, is dropped.
+            // Input and annotations arrive here as encoded JSON and reach the view model by type;
+            // any other type, or a payload that decodes to null, is dropped.
             RemoteDisplay.SetSendMessage(async json =>
             {
                 string type = ProtocolEncoder.DecodeType(json);
@@ -49,6 +49,20 @@ public partial class ViewerView : UserControl
                 {
                     var k = ProtocolEncoder.Decode<KeyEventMessage>(json);
                     if (k != null) await _vm.SendKeyEventAsync(k);
+                }
+                else if (type == "draw")
+                {
+                    var d = ProtocolEncoder.Decode<DrawMessage>(json);
+                    if (d != null) await _vm.SendDrawAsync(d);
+                }
+                else if (type == "spotlight")
+                {
+                    var s = ProtocolEncoder.Decode<SpotlightMessage>(json);
+                    if (s != null) await _vm.SendSpotlightAsync(s);
+                }
+                else if (type == "draw_clear")
+                {
+                    await _vm.SendDrawClearAsync();
                 }
             });
         }
