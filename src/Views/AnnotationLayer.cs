@@ -290,8 +290,16 @@ public class AnnotationLayer : FrameworkElement
             dc.DrawEllipse(null, new Pen(new SolidColorBrush(Colors.White) { Opacity = 0.35 }, 2), c, r, r);
         }
 
+        DrawStrokes(dc, _strokes.Values, N, now);
+    }
+
+    /// <summary>
+    /// Draws the strokes with their fade; N maps normalized points into the element.
+    /// </summary>
+    internal static void DrawStrokes(DrawingContext dc, IEnumerable<Stroke> strokes, Func<Point, Point> N, double now)
+    {
         // Trazos.
-        foreach (Stroke s in _strokes.Values)
+        foreach (Stroke s in strokes)
         {
             double a = AlphaFor(s, now);
             if (a <= 0.01 || s.Points.Count == 0) continue;

@@ -140,24 +140,7 @@ internal class OverlayCanvas : FrameworkElement
             dc.DrawEllipse(null, new Pen(new SolidColorBrush(Colors.White) { Opacity = 0.35 }, 2), c, r, r);
         }
 
-        foreach (AnnotationLayer.Stroke s in _strokes.Values)
-        {
-            double a = AnnotationLayer.AlphaFor(s, now);
-            if (a <= 0.01 || s.Points.Count == 0) continue;
-
-            var pts = s.Points.Select(N).ToList();
-            double width = s.Tool == "laser" ? 6 : 4;
-
-            Pen glow = new(new SolidColorBrush(s.Color) { Opacity = a * 0.35 }, width + 6) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
-            Pen main = new(new SolidColorBrush(s.Color) { Opacity = a }, width) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
-
-            Geometry poly = AnnotationLayer.BuildPolyline(pts);
-            dc.DrawGeometry(null, glow, poly);
-            dc.DrawGeometry(null, main, poly);
-
-            if (s.Tool == "laser")
-                dc.DrawEllipse(new SolidColorBrush(s.Color) { Opacity = a }, null, pts[^1], 5, 5);
-        }
+        AnnotationLayer.DrawStrokes(dc, _strokes.Values, N, now);
 
         if (_cursor is var (position, name))
         {
