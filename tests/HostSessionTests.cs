@@ -109,4 +109,20 @@ public class HostSessionTests
         using var _ = host;
         Assert.Equal("123456789", id);
     }
+
+    [Fact]
+    public async Task AHostThatLosesTheRelayRegistersAgainWithItsId()
+    {
+        var relay = new RelayFixture();
+        var (host, id) = await StartHostAsync(relay);
+        using var _ = host;
+        var again = new TaskCompletionSource<string>();
+        host.Coordinator.OnIdAssigned += newId => again.TrySetResult(newId);
+
+        relay.Dispose();
+        using var restarted = new RelayFixture(relay.Url);
+
+        Assert.Equal(id, await again.Task.WaitAsync(Wait));
+        Assert.Contains(ConnectionStatus.Connecting, host.Statuses);
+    }
 }

@@ -18,9 +18,10 @@ public sealed class RelayFixture : IDisposable
     /// <summary>The relay's address, ws://127.0.0.1:PORT.</summary>
     public string Url { get; }
 
-    public RelayFixture()
+    /// <param name="url">The address to listen on; a free loopback port when none is given.</param>
+    public RelayFixture(string? url = null)
     {
-        Url = $"ws://127.0.0.1:{FreePort()}";
+        Url = url ?? $"ws://127.0.0.1:{FreePort()}";
         _server = new RelayServer(Url);
         _server.Start();
     }
