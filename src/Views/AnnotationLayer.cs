@@ -321,7 +321,7 @@ public class AnnotationLayer : FrameworkElement
         }
     }
 
-    internal static Geometry BuildPolyline(List<Point> pts)
+    private static Geometry BuildPolyline(List<Point> pts)
     {
         StreamGeometry sg = new();
         using (StreamGeometryContext ctx = sg.Open())
