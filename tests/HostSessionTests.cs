@@ -76,6 +76,35 @@ public class HostSessionTests
     }
 
     [Fact]
+    public async Task AViewerThatConnectsAgainGetsEachEventOnce()
+    {
+        using var relay = new RelayFixture();
+        var (host, id) = await StartHostAsync(relay);
+        using var _ = host;
+
+        using var viewer = new ViewerCoordinator(relay.Url);
+        var connects = new SemaphoreSlim(0);
+        var chatArrived = new SemaphoreSlim(0);
+        var chats = new ConcurrentQueue<string>();
+        viewer.OnConnected += () => connects.Release();
+        viewer.OnChatReceived += msg => { chats.Enqueue(msg.Text); chatArrived.Release(); };
+
+        foreach (var round in new[] { "ronde 1", "ronde 2" })
+        {
+            await viewer.ConnectAsync(id, "geheim");
+            Assert.True(await connects.WaitAsync(Wait));
+            await host.Coordinator.SendChatAsync(round);
+            Assert.True(await chatArrived.WaitAsync(Wait));
+            await viewer.DisconnectAsync();
+            // Gives the relay time to unpair, so the next connect finds the host free.
+            await Task.Delay(500);
+        }
+
+        Assert.Equal(0, connects.CurrentCount);
+        Assert.Equal(["ronde 1", "ronde 2"], chats);
+    }
+
+    [Fact]
     public async Task WrongPasswordIsRefusedAndTheHostIgnoresTheViewer()
     {
         using var relay = new RelayFixture();

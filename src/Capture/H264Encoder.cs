@@ -36,7 +36,7 @@ public class H264Encoder : IDisposable
 
     /// <summary>
     /// Width and height go straight into a YUV420P codec context, so callers pass even values;
-    /// FitToMax only makes them even when it actually downscales.
+    /// FitToMax makes them even.
     /// </summary>
     public H264Encoder(int width, int height, int bitrate = 3_000_000, int fps = 30)
     {
@@ -46,7 +46,9 @@ public class H264Encoder : IDisposable
         Fps = fps;
 
         InitializeFFmpeg();
-        Initialize();
+        // A failed open frees what was already allocated, since no caller gets an encoder to dispose.
+        try { Initialize(); }
+        catch { Dispose(); throw; }
     }
 
     private static void InitializeFFmpeg()

@@ -21,6 +21,10 @@ public class ScreenCaptureManager : IDisposable
     private int _maxWidth = 1920;
     private int _maxHeight = 1080;
     private int _activeMonitor;
+    // Set by UpdateQuality and SwitchMonitor; only the loop thread, which may be using them,
+    // disposes and rebuilds the encoder and the duplicator.
+    private volatile bool _encoderStale;
+    private volatile bool _monitorSwitched;
 
     /// <summary>
     /// Channel for encoded H264 frames (length-prefixed VideoFrameHeader + H264 data).
@@ -28,7 +32,7 @@ public class ScreenCaptureManager : IDisposable
     public Channel<byte[]> FrameChannel { get; } = Channel.CreateBounded<byte[]>(
         new BoundedChannelOptions(1)
         {
-            FullMode = BoundedChannelFullMode.DropOldest
+            FullMode = BoundedChannelFullMode.Wait
         });
 
     public ScreenInfo? CurrentScreenInfo { get; private set; }
@@ -106,8 +110,7 @@ public class ScreenCaptureManager : IDisposable
         _targetFps = fps;
         _maxWidth = maxWidth;
         _maxHeight = maxHeight;
-        _encoder?.Dispose();
-        _encoder = null;
+        _encoderStale = true;
     }
 
     /// <summary>
@@ -116,12 +119,9 @@ public class ScreenCaptureManager : IDisposable
     public void SwitchMonitor(int monitorIndex)
     {
         _activeMonitor = monitorIndex;
-        // Nulling the duplicator makes the loop rebuild both the duplicator and the encoder for
-        // the new monitor's size.
-        _duplicator?.Dispose();
-        _duplicator = null;
-        _encoder?.Dispose();
-        _encoder = null;
+        // The flag makes the loop rebuild both the duplicator and the encoder for the new
+        // monitor's size.
+        _monitorSwitched = true;
     }
 
     private async Task CaptureLoopAsync(CancellationToken ct)
@@ -157,8 +157,10 @@ public class ScreenCaptureManager : IDisposable
                 var frameStart = DateTime.UtcNow;
 
                 // Recreate encoder if quality settings changed
-                if (_encoder == null && _duplicator != null)
+                if ((_encoder == null || _encoderStale) && _duplicator != null)
                 {
+                    _encoderStale = false;
+                    _encoder?.Dispose();
                     encWidth = _duplicator.Width;
                     encHeight = _duplicator.Height;
                     FitToMax(ref encWidth, ref encHeight, _maxWidth, _maxHeight);
@@ -167,8 +169,10 @@ public class ScreenCaptureManager : IDisposable
                 }
 
                 // Recreate duplicator if monitor switched or lost
-                if (_duplicator == null)
+                if (_duplicator == null || _monitorSwitched)
                 {
+                    _monitorSwitched = false;
+                    _duplicator?.Dispose();
                     _duplicator = new DesktopDuplicator(_activeMonitor);
                     CurrentScreenInfo = new ScreenInfo(
                         _duplicator.Width, _duplicator.Height,
@@ -203,9 +207,9 @@ public class ScreenCaptureManager : IDisposable
                             _sequenceNumber++,
                             data);
 
-                        // TryWrite on this channel never blocks; when full, the oldest queued
-                        // packet is dropped.
-                        FrameChannel.Writer.TryWrite(packet);
+                        // When the channel is full this waits for the sender, so no packet is
+                        // dropped and the stream stays decodable.
+                        await FrameChannel.Writer.WriteAsync(packet, ct);
                     }
 
                     frameCount++;
@@ -257,10 +261,9 @@ public class ScreenCaptureManager : IDisposable
 
     private static void FitToMax(ref int w, ref int h, int maxW, int maxH)
     {
-        if (w <= maxW && h <= maxH) return;
         // A single ratio keeps the aspect: 2560×1440 into 1920×1080 gives 0.75, which yields
-        // 1920×1080.
-        var ratio = Math.Min((double)maxW / w, (double)maxH / h);
+        // 1920×1080; a size that already fits keeps ratio 1.
+        var ratio = Math.Min(1.0, Math.Min((double)maxW / w, (double)maxH / h));
         w = (int)(w * ratio);
         h = (int)(h * ratio);
         // Ensure even dimensions (required by H264)

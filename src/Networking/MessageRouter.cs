@@ -223,9 +223,11 @@ public class MessageRouter
                     break;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // swallow deserialize errors
+            // A message that can't be read, or a handler that fails, is logged and the next one is
+            // routed.
+            DebugLog.Error("Router", "Handling a message failed", ex);
         }
     }
 }

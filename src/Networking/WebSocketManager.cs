@@ -38,6 +38,7 @@ public class WebSocketManager : IDisposable
         _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
 
         await _ws.ConnectAsync(_serverUri, ct);
+        _receiveCts?.Dispose();
         _receiveCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The receive loop runs in the background; its errors surface only through OnDisconnected.
         _ = Task.Run(() => ReceiveLoopAsync(_receiveCts.Token));
@@ -94,6 +95,7 @@ public class WebSocketManager : IDisposable
         // Receives are read until EndOfMessage, so a message that arrives in several pieces is
         // handed on whole; a message must fit in the buffer.
         var buffer = new byte[MaxMessageSize];
+        Exception? error = null;
         try
         {
             while (!ct.IsCancellationRequested && _ws?.State == WebSocketState.Open)
@@ -122,13 +124,13 @@ public class WebSocketManager : IDisposable
             }
         }
         catch (OperationCanceledException) { }
-        catch (WebSocketException) { }
-        catch (Exception) { }
+        catch (WebSocketException ex) { error = ex; }
+        catch (Exception ex) { error = ex; }
         finally
         {
-            // Raised on every exit, including a normal close or a requested cancel, so listeners
-            // cannot tell why the link ended.
-            OnDisconnected?.Invoke(null);
+            // Raised on every exit; a normal close or a requested cancel passes null, a failure
+            // passes its exception.
+            OnDisconnected?.Invoke(error);
         }
     }
 

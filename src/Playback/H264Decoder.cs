@@ -32,7 +32,9 @@ public class H264Decoder : IDisposable
     public H264Decoder()
     {
         InitializeFFmpeg();
-        Initialize();
+        // A failed open frees what was already allocated, since no caller gets a decoder to dispose.
+        try { Initialize(); }
+        catch { Dispose(); throw; }
     }
 
     private static void InitializeFFmpeg()
@@ -73,11 +75,14 @@ public class H264Decoder : IDisposable
 
         try
         {
-            // Errors here are swallowed and the flag is still set, so a failed bind only shows up
-            // at the first FFmpeg call.
+            // A failed bind is thrown before the flag is set, so the next decoder tries again.
             DynamicallyLoadedBindings.Initialize();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            DebugLog.Error("H264Decoder", "DynamicallyLoadedBindings.Initialize() failed", ex);
+            throw;
+        }
         
         _ffmpegInitialized = true;
     }
@@ -116,9 +121,9 @@ public class H264Decoder : IDisposable
         // Extract payload length from offset 10 (big endian) - 4 bytes
         uint payloadLength = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(10));
         
-        // Drops frames whose declared payload runs past the buffer; a length above int.MaxValue
-        // turns negative in the cast.
-        if (data.Length < 14 + (int)payloadLength) return;
+        // Drops frames whose declared payload is empty or runs past the buffer; the comparison is
+        // made before any cast, so no length turns negative.
+        if (payloadLength == 0 || payloadLength > data.Length - 14) return;
 
         int payloadOffset = 14;
         int payloadSize = (int)payloadLength;

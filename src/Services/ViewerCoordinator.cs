@@ -20,7 +20,7 @@ public class ViewerCoordinator : IDisposable
     /// and the decoder both hang off it.
     /// </summary>
     private readonly WebSocketManager _webSocket;
-    private readonly MessageRouter _messageRouter = new();
+    private MessageRouter _messageRouter = new();
     private H264Decoder? _decoder;
     private CancellationTokenSource? _sessionCts;
     private Task? _pingTask;
@@ -215,6 +215,8 @@ public class ViewerCoordinator : IDisposable
 
     private void SetupMessageHandlers()
     {
+        // A fresh router per connection, so the handlers below are attached once per session.
+        _messageRouter = new MessageRouter();
         _messageRouter.StartRouting(_webSocket);
 
         _messageRouter.OnChallenge += async nonce =>

@@ -264,7 +264,7 @@ public partial class HostViewModel : ObservableObject
 
     /// <summary>
     /// Turning fixed mode on stores the current password. Turning it off clears the stored ID and
-    /// password and generates a new password.
+    /// password and, when not sharing, generates a new password.
     /// </summary>
     partial void OnUseFixedCredentialsChanged(bool value)
     {
@@ -278,8 +278,9 @@ public partial class HostViewModel : ObservableObject
         {
             _settings.FixedID = "";
             _settings.FixedPassword = "";
-            // This also fires OnLocalPasswordChanged, so DisplayPassword is raised twice.
-            LocalPassword = PasswordGenerator.Generate(6);
+            // An active share keeps the password it runs with. A new one also fires
+            // OnLocalPasswordChanged, so DisplayPassword is raised twice.
+            if (!IsSharing) LocalPassword = PasswordGenerator.Generate(6);
             OnPropertyChanged(nameof(DisplayPassword));
         }
         _settings.Save();

@@ -84,6 +84,7 @@ public class AnnotationLayer : FrameworkElement
         // An invalid or non-6-digit hex string draws locally in red, while the raw ColorHex is
         // still sent as is.
         Color color = ColorFromHex(ColorHex);
+        List<Point> added = new() { p };
         if (Tool == "laser")
         {
             // The laser segment length reuses SpotlightRadius as seconds: a new stroke id starts
@@ -92,9 +93,11 @@ public class AnnotationLayer : FrameworkElement
             if (_activeStrokeId is null || now - _laserSegmentStarted > SpotlightRadius)
             {
                 // nuevo segmento de laser cada 0.12 s para que la cola se desvanezca por tramos
+                // It begins at the last point of the segment before, so the trail shows no gaps.
+                if (_activeStrokeId != null && _strokes.TryGetValue(_activeStrokeId, out Stroke? before)) added.Insert(0, before.Points[^1]);
                 _activeStrokeId = System.Guid.NewGuid().ToString("N").Substring(0, 8);
                 _laserSegmentStarted = now;
-                _strokes[_activeStrokeId] = new Stroke { Tool = "laser", Color = color, Points = new() { p }, LastUpdate = now };
+                _strokes[_activeStrokeId] = new Stroke { Tool = "laser", Color = color, Points = new(added), LastUpdate = now };
             }
             else
             {
@@ -119,7 +122,7 @@ public class AnnotationLayer : FrameworkElement
         {
             Tool = Tool,
             StrokeId = _activeStrokeId,
-            Points = new() { new DrawPoint { X = p.X, Y = p.Y } },
+            Points = added.Select(q => new DrawPoint { X = q.X, Y = q.Y }).ToList(),
             Color = ColorHex,
             Ended = false
         });

@@ -61,17 +61,17 @@ public partial class RemoteDisplayControl : UserControl
     public void SetSendMessage(Func<string, Task> sendMessage)
     {
         _inputSender.SendMessage = sendMessage;
-        // The sender callback is replaced on every call, but the annotation events are subscribed
-        // once. Later calls keep the first sendMessage delegate for annotations.
+        // The sender callback is replaced on every call, and the annotation events, subscribed
+        // once, go through the current one.
         if (_annotationWired)
         {
             return;
         }
         _annotationWired = true;
 
-        Annotations.DrawProduced += msg => sendMessage(ProtocolEncoder.Encode(msg));
-        Annotations.SpotlightProduced += msg => sendMessage(ProtocolEncoder.Encode(msg));
-        Annotations.ClearRequested += () => sendMessage(ProtocolEncoder.Encode(new DrawClearMessage()));
+        Annotations.DrawProduced += msg => _inputSender.SendMessage?.Invoke(ProtocolEncoder.Encode(msg));
+        Annotations.SpotlightProduced += msg => _inputSender.SendMessage?.Invoke(ProtocolEncoder.Encode(msg));
+        Annotations.ClearRequested += () => _inputSender.SendMessage?.Invoke(ProtocolEncoder.Encode(new DrawClearMessage()));
     }
 
     private bool HandleAnnotationMouse(MouseEventArgs e, string phase)

@@ -35,10 +35,15 @@ public partial class ViewerView : UserControl
             _vm.OnScreenInfoReceived += HandleScreenInfo;
             _vm.OnConnectedToHost += HandleConnected;
             _vm.OnDisconnectedFromHost += HandleDisconnected;
-            // Input and annotations arrive here as encoded JSON and reach the view model by type;
-            // any other type, or a payload that decodes to null, is dropped.
+            // Input and annotations arrive here as encoded JSON and reach the current view model by
+            // type; with no view model, any other type, or a payload that decodes to null, it is dropped.
             RemoteDisplay.SetSendMessage(async json =>
             {
+                if (_vm == null)
+                {
+                    return;
+                }
+
                 string type = ProtocolEncoder.DecodeType(json);
                 if (type == "mouse")
                 {
