@@ -36,7 +36,7 @@ public partial class ViewerView : UserControl
             _vm.OnConnectedToHost += HandleConnected;
             _vm.OnDisconnectedFromHost += HandleDisconnected;
             // Input and annotations arrive here as encoded JSON and reach the current view model by
-            // type; with no view model, any other type, or a payload that decodes to null, it is dropped.
+            // type; with no view model, another type, or a payload that decodes to null, nothing is sent.
             RemoteDisplay.SetSendMessage(async json =>
             {
                 if (_vm == null)
